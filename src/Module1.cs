@@ -10,7 +10,7 @@ namespace TestDataSheetUploader
 {
     internal static class Module1
     {
-        private static StringBuilder processLog;
+        private static StringBuilder processLog = new StringBuilder();
 
         [STAThread]
         public static void Main()
