@@ -1,5 +1,5 @@
+using System;
 using System.Collections.Specialized;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,20 +9,28 @@ using Xunit;
 namespace TestDataSheetUploader.Tests
 {
     // The sync jobs against the stand-in of stubs/SyncService.
-    public class SyncTests
+    public class SyncTests : IDisposable
     {
         private readonly string storage = Helpers.NewFolder();
         private readonly string remote;
         private readonly string local = Helpers.NewFolder();
         private readonly string app = Helpers.NewFolder();
+        private readonly string prefix = Helpers.FreePrefix();
+        private readonly HttpListener service;
 
         public SyncTests()
         {
             remote = Directory.CreateDirectory(Path.Combine(storage, "TestDataSheet")).FullName;
+            service = SyncService.Program.Start(storage, prefix);
+        }
+
+        public void Dispose()
+        {
+            service.Close();
         }
 
         // Runs the built program as users do, beside its own config, and returns the log it wrote.
-        private string RunProgram(string prefix, bool testMode)
+        private string RunProgram(bool testMode)
         {
             var exe = Path.Combine(app, "TestDataSheetUploader.exe");
             File.Copy(typeof(Module1).Assembly.Location, exe, true);
@@ -47,55 +55,37 @@ namespace TestDataSheetUploader.Tests
         [Fact]
         public void Program_uploads_new_and_changed_files_and_deletes_remote_files_gone_locally()
         {
-            var prefix = Helpers.FreePrefix();
-            var service = SyncService.Program.Start(storage, prefix);
-            try
-            {
-                File.WriteAllText(Path.Combine(local, "a.txt"), "first");
-                File.WriteAllBytes(Path.Combine(local, "b.bin"), new byte[] { 0, 13, 10, 45, 45, 255 });
-                File.WriteAllText(Path.Combine(remote, "gone.txt"), "obsolete");
+            File.WriteAllText(Path.Combine(local, "a.txt"), "first");
+            File.WriteAllBytes(Path.Combine(local, "b.bin"), new byte[] { 0, 13, 10, 45, 45, 255 });
+            File.WriteAllText(Path.Combine(remote, "gone.txt"), "obsolete");
 
-                var log = RunProgram(prefix, false);
-                Assert.Contains("SyncFolder(TestDataSheet) started.", log);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(local, "b.bin")), File.ReadAllBytes(Path.Combine(remote, "b.bin")));
-                Assert.Equal("first", File.ReadAllText(Path.Combine(remote, "a.txt")));
-                Assert.False(File.Exists(Path.Combine(remote, "gone.txt")));
-                Assert.True(File.Exists(Path.Combine(app, "manifest.xml")));
+            var log = RunProgram(false);
+            Assert.Contains("SyncFolder(TestDataSheet) started.", log);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(local, "b.bin")), File.ReadAllBytes(Path.Combine(remote, "b.bin")));
+            Assert.Equal("first", File.ReadAllText(Path.Combine(remote, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(remote, "gone.txt")));
+            Assert.True(File.Exists(Path.Combine(app, "manifest.xml")));
 
-                log = RunProgram(prefix, false);
-                Assert.Contains("Found 0 files that need to be uploaded.", log);
-                Assert.Contains("Found 0 files to delete.", log);
+            log = RunProgram(false);
+            Assert.Contains("Found 0 files that need to be uploaded.", log);
+            Assert.Contains("Found 0 files to delete.", log);
 
-                File.AppendAllText(Path.Combine(local, "a.txt"), " and changed");
-                log = RunProgram(prefix, false);
-                Assert.Contains("Found 1 files that need to be uploaded.", log);
-                Assert.Equal("first and changed", File.ReadAllText(Path.Combine(remote, "a.txt")));
-            }
-            finally
-            {
-                service.Close();
-            }
+            File.AppendAllText(Path.Combine(local, "a.txt"), " and changed");
+            log = RunProgram(false);
+            Assert.Contains("Found 1 files that need to be uploaded.", log);
+            Assert.Equal("first and changed", File.ReadAllText(Path.Combine(remote, "a.txt")));
         }
 
         [Fact]
         public void Program_in_TestMode_only_logs_what_it_would_upload_and_delete()
         {
-            var prefix = Helpers.FreePrefix();
-            var service = SyncService.Program.Start(storage, prefix);
-            try
-            {
-                File.WriteAllText(Path.Combine(local, "a.txt"), "first");
-                File.WriteAllText(Path.Combine(remote, "gone.txt"), "obsolete");
+            File.WriteAllText(Path.Combine(local, "a.txt"), "first");
+            File.WriteAllText(Path.Combine(remote, "gone.txt"), "obsolete");
 
-                var log = RunProgram(prefix, true);
-                Assert.Contains("Requesting upload: a.txt", log);
-                Assert.Contains("Requested TestDataSheet Delete: gone.txt", log);
-                Assert.Equal(new[] { "gone.txt" }, Directory.GetFiles(remote).Select(Path.GetFileName));
-            }
-            finally
-            {
-                service.Close();
-            }
+            var log = RunProgram(true);
+            Assert.Contains("Requesting upload: a.txt", log);
+            Assert.Contains("Requested TestDataSheet Delete: gone.txt", log);
+            Assert.Equal(new[] { "gone.txt" }, Directory.GetFiles(remote).Select(Path.GetFileName));
         }
 
         [Fact]
@@ -120,11 +110,9 @@ namespace TestDataSheetUploader.Tests
             File.WriteAllText(file, "refused");
             var fields = new NameValueCollection { { "UploadType", "NoSuchFolder" } };
             var credentials = new NetworkCredential("uploader", "password");
-            var uploadURL = ConfigurationManager.AppSettings["UploaderServiceURL"];
-            Assert.NotNull(Helpers.ConfiguredStorage);
 
             var message = "";
-            Assert.False(HTTPUploader.UploadFile(uploadURL, credentials, file, fields, ref message));
+            Assert.False(HTTPUploader.UploadFile(prefix + "upload", credentials, file, fields, ref message));
             Assert.Contains("Upload folder 'NoSuchFolder' is not one this user may write.", message);
 
             Assert.False(HTTPUploader.UploadFile(Helpers.FreePrefix() + "upload", credentials, file, fields, ref message));

@@ -48,7 +48,7 @@ namespace SyncService
             {
                 var body = new MemoryStream();
                 context.Request.InputStream.CopyTo(body);
-                switch (context.Request.Url.AbsolutePath.TrimEnd('/'))
+                switch (context.Request.Url.AbsolutePath)
                 {
                     case "/manifest": reply = Manifest(storage, ReadDataSet(body)); break;
                     case "/upload": reply = Upload(storage, context.Request.ContentType, body.ToArray()); break;
@@ -119,8 +119,6 @@ namespace SyncService
                     content = latin1.GetBytes(value);
                 }
             }
-            if (uploadType == null || content == null)
-                return Result("ERROR", "The upload has no UploadType or no file1 part.");
             var folder = Path.Combine(storage, Path.GetFileName(uploadType));
             if (!Directory.Exists(folder))
                 return Result("ERROR", "Upload folder '" + uploadType + "' is not one this user may write.");
@@ -137,21 +135,9 @@ namespace SyncService
         private static DataSet Delete(string storage, DataSet request)
         {
             var folder = AliasFolder(storage, request);
-            var deleted = 0;
-            if (request.Tables.Contains("Filenames"))
-                foreach (DataRow row in request.Tables["Filenames"].Rows)
-                {
-                    var path = Path.Combine(folder, Path.GetFileName(row["Filename"].ToString()));
-                    if (File.Exists(path))
-                    {
-                        File.Delete(path);
-                        deleted++;
-                    }
-                }
-            var result = Result("SUCCESS", "");
-            result.Tables["Result"].Columns.Add("DeletedCount");
-            result.Tables["Result"].Rows[0]["DeletedCount"] = deleted;
-            return result;
+            foreach (DataRow row in request.Tables["Filenames"].Rows)
+                File.Delete(Path.Combine(folder, Path.GetFileName(row["Filename"].ToString())));
+            return Result("SUCCESS", "");
         }
 
         private static string HeaderValue(string headers, string key)
