@@ -60,7 +60,7 @@ namespace TestDataSheetUploader
                 requestStream.Write(formitembytes, 0, formitembytes.Length);
 
 
-                string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\" Content-Type: application/octet-stream\r\n\r\n";
+                string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
                 // The field name is always "file1" and the filename sent is the full local path as
                 // passed in.
                 string header = string.Format(headerTemplate, "file1", localPathFilename);
@@ -68,14 +68,14 @@ namespace TestDataSheetUploader
                 requestStream.Write(headerbytes, 0, headerbytes.Length);
                 var fileBytes = System.IO.File.ReadAllBytes(localPathFilename);
                 requestStream.Write(fileBytes, 0, fileBytes.Length);
-                requestStream.Write(formitembytes, 0, formitembytes.Length);
-                // ContentLength and the buffer below are both one byte longer than the built body,
-                // so the extra zero byte in tempBuffer is sent and the two counts stay equal.
-                uploadRequest.ContentLength = requestStream.Length + 1L;
+                // The body ends with the closing boundary, the separator followed by "--".
+                var closingbytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                requestStream.Write(closingbytes, 0, closingbytes.Length);
+                uploadRequest.ContentLength = requestStream.Length;
                 var outStream = uploadRequest.GetRequestStream();
 
                 requestStream.Position = 0L;
-                var tempBuffer = new byte[(int)requestStream.Length + 1];
+                var tempBuffer = new byte[(int)requestStream.Length];
                 requestStream.Read(tempBuffer, 0, tempBuffer.Length);
                 requestStream.Close();
                 outStream.Write(tempBuffer, 0, tempBuffer.Length);

@@ -36,7 +36,10 @@ namespace TestDataSheetUploader.CSFramework_Utilities
                 reader = XmlReader.Create(url);
             }
 
-            ret.ReadXml(reader);
+            using (reader)
+            {
+                ret.ReadXml(reader);
+            }
             return ret;
         }
 
@@ -60,9 +63,11 @@ namespace TestDataSheetUploader.CSFramework_Utilities
 
                 s.Close();
                 // Get the response
-                WebResponse Resp = Req.GetResponse();
-                var result = ConvertStreamToString(Resp.GetResponseStream());
-                return result;
+                using (WebResponse Resp = Req.GetResponse())
+                {
+                    var result = ConvertStreamToString(Resp.GetResponseStream());
+                    return result;
+                }
             }
             catch (Exception ex)
             {

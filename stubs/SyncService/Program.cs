@@ -95,15 +95,20 @@ namespace SyncService
             return manifest;
         }
 
-        // The body is read as the uploader writes it: each part follows "\r\n--" + boundary, its
-        // headers end at the first blank line, and anything without headers (the tail) is skipped.
+        // The body is read as a multipart parser reads it: each part follows "\r\n--" + boundary, its
+        // headers end at the first blank line, the body ends at the closing boundary (boundary + "--"),
+        // and anything without headers (the empty preamble) is skipped.
         private static DataSet Upload(string storage, string contentType, byte[] body)
         {
             var latin1 = Encoding.GetEncoding("ISO-8859-1");
             var boundary = contentType.Substring(contentType.IndexOf("boundary=", StringComparison.Ordinal) + 9);
             string uploadType = null, lastUpdated = null, filename = null;
             byte[] content = null;
-            foreach (var part in latin1.GetString(body).Split(new[] { "\r\n--" + boundary }, StringSplitOptions.None))
+            var text = latin1.GetString(body);
+            var close = text.IndexOf("\r\n--" + boundary + "--", StringComparison.Ordinal);
+            if (close < 0)
+                return Result("ERROR", "The multipart body has no closing boundary.");
+            foreach (var part in text.Substring(0, close).Split(new[] { "\r\n--" + boundary }, StringSplitOptions.None))
             {
                 var split = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 if (split < 0)
