@@ -34,30 +34,30 @@ namespace TestDataSheetUploader
                 // The body is built in memory first so its full length is known before
                 // ContentLength is set.
                 var requestStream = new MemoryStream();
-                var formitembytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                var boundarybytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
                 string formdataTemplate = "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}";
-                IEnumerator SubmiteeValue = null;
+                IEnumerator keyEnumerator = null;
                 try
                 {
                     // Each form field goes out as its own part, ahead of the file part.
-                    SubmiteeValue = nvc.Keys.GetEnumerator();
-                    while (SubmiteeValue.MoveNext())
+                    keyEnumerator = nvc.Keys.GetEnumerator();
+                    while (keyEnumerator.MoveNext())
                     {
-                        string key = Conversions.ToString(SubmiteeValue.Current);
+                        string key = Conversions.ToString(keyEnumerator.Current);
                         string formitem = string.Format(formdataTemplate, key, nvc[key]);
-                        var formitembytes2 = Encoding.UTF8.GetBytes(formitem);
-                        requestStream.Write(formitembytes2, 0, formitembytes2.Length);
+                        var formitembytes = Encoding.UTF8.GetBytes(formitem);
+                        requestStream.Write(formitembytes, 0, formitembytes.Length);
                     }
                 }
                 finally
                 {
-                    if (SubmiteeValue is IDisposable)
-                        (SubmiteeValue as IDisposable).Dispose();
+                    if (keyEnumerator is IDisposable)
+                        (keyEnumerator as IDisposable).Dispose();
                 }
 
                 // This separator closes the last form field and opens the file part; with no
                 // fields it is the first boundary in the body.
-                requestStream.Write(formitembytes, 0, formitembytes.Length);
+                requestStream.Write(boundarybytes, 0, boundarybytes.Length);
 
 
                 string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
