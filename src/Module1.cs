@@ -73,7 +73,7 @@ namespace TestDataSheetUploader
             {
                 var postData = new NameValueCollection();
                 postData.Add("UploadType", UploadType);
-                string message = new string(Conversions.ToCharArrayRankOne("")); // Outgoing log message from uploader function.
+                string message = ""; // Outgoing log message from uploader function.
                 Console.WriteLine("Uploading: " + filePath);
                 // Attempt to upload the file:
                 if (HTTPUploader.UploadFile(uploadURL, credentials, filePath, postData, ref message))
@@ -230,8 +230,8 @@ namespace TestDataSheetUploader
                     // This date must match the pulled date when the file is requested from the download service.
                     postData.Add("LastUpdatedDate", fi.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"));
 
-                    string message = new string(Conversions.ToCharArrayRankOne("")); // Outgoing log message from uploader function.
-                    Console.WriteLine("Uploading: " + (string)matchedFile);
+                    string message = ""; // Outgoing log message from uploader function.
+                    Console.WriteLine("Uploading: " + matchedFile);
                     // Attempt to upload the file:
                     if (HTTPUploader.UploadFile(uploadURL, credentials, matchedFile, postData, ref message))
                         AddToLog("Uploaded file: " + matchedFile, true);
@@ -280,7 +280,7 @@ namespace TestDataSheetUploader
                     if (deleteFilenames.Rows.Count > 0)
                     {
                         // The service will return results, but not going to bother reading them yet.
-                        string responceDelete = CSFramework_Utilities.XMLData.DownloadXMLWithDatasetPost(deleteURL, filesForDelete, credentials);
+                        CSFramework_Utilities.XMLData.DownloadXMLWithDatasetPost(deleteURL, filesForDelete, credentials);
                         AddToLog("Obsolete " + FolderAlias + " files deleted.", true);
                     }
                     else

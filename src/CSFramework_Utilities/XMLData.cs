@@ -65,8 +65,7 @@ namespace TestDataSheetUploader.CSFramework_Utilities
                 // Get the response
                 using (WebResponse Resp = Req.GetResponse())
                 {
-                    var result = ConvertStreamToString(Resp.GetResponseStream());
-                    return result;
+                    return ConvertStreamToString(Resp.GetResponseStream());
                 }
             }
             catch (Exception ex)
@@ -80,8 +79,7 @@ namespace TestDataSheetUploader.CSFramework_Utilities
         {
             // Read the response to string
             StreamReader Sr = new StreamReader(InputStream);
-            string responseFromServer = Sr.ReadToEnd();
-            return responseFromServer;
+            return Sr.ReadToEnd();
         }
 
         public static DataSet DatasetFromXML(string xml)

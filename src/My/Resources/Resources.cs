@@ -25,7 +25,7 @@ namespace TestDataSheetUploader.My.Resources
             {
                 if (object.ReferenceEquals(resourceMan, null))
                 {
-                    var temp = new ResourceManager("TestDataSheetUploader.Resources", typeof(Resources).@Assembly);
+                    var temp = new ResourceManager("TestDataSheetUploader.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
